@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -55,19 +56,26 @@ namespace Patcher.Tests
                 form.Show();
                 var button = form.Controls.OfType<Button>().Single();
                 button.PerformClick();
-                int boxes = 0;
+                // A closed box can stay in the list for a moment, so each is closed and counted once.
+                var closed = new HashSet<Form>();
                 var clock = Stopwatch.StartNew();
                 while (!button.Enabled && button.Text != "已完成" && clock.Elapsed.TotalSeconds < 30)
                 {
                     Application.DoEvents();
-                    foreach (var box in Application.OpenForms.Cast<Form>().ToArray())
+                    Form[] open;
+                    // The patch thread opens and closes its box while this reads the list; when
+                    // the copy fails, the next pass reads the list again, and a box removed
+                    // during the copy can leave a null in it.
+                    try { open = Application.OpenForms.Cast<Form>().ToArray(); }
+                    catch (InvalidOperationException) { continue; }
+                    foreach (var box in open)
                     {
-                        if (box == form || !box.IsHandleCreated || box.IsDisposed || !box.Visible) continue;
+                        if (box == null || box == form || closed.Contains(box) || !box.IsHandleCreated || box.IsDisposed || !box.Visible) continue;
                         box.Invoke(new Action(box.Close));
-                        boxes++;
+                        closed.Add(box);
                     }
                 }
-                return Tuple.Create(button, form.Controls.OfType<TextBox>().Single().Text, boxes);
+                return Tuple.Create(button, form.Controls.OfType<TextBox>().Single().Text, closed.Count);
             }
         }
 
