@@ -236,12 +236,12 @@ namespace VAFSPatcher
         {
             byte[] buffer = new byte[81920];
             int read;
-            int totalRead = length;
+            int remaining = length;
             // Stops early if the input ends before length bytes have been read.
-            while (totalRead > 0 && (read = input.Read(buffer, 0, Math.Min(buffer.Length, totalRead))) > 0)
+            while (remaining > 0 && (read = input.Read(buffer, 0, Math.Min(buffer.Length, remaining))) > 0)
             {
                 output.Write(buffer, 0, read);
-                totalRead -= read;
+                remaining -= read;
             }
         }
 
