@@ -99,8 +99,7 @@ namespace VAFSPatcher
                 
                 // Scan patch files
                 Dictionary<int, string> patches = new Dictionary<int, string>();
-                string[] patchFiles = Directory.GetFiles(patchDir);
-                foreach (var file in patchFiles)
+                foreach (var file in Directory.GetFiles(patchDir))
                 {
                     string name = Path.GetFileNameWithoutExtension(file);
                     // 简单的正则提取数字
@@ -166,8 +165,7 @@ namespace VAFSPatcher
                         // Check if patched
                         if (patches.ContainsKey(i))
                         {
-                            string patchPath = patches[i];
-                            byte[] patchData = File.ReadAllBytes(patchPath);
+                            byte[] patchData = File.ReadAllBytes(patches[i]);
                             bw.Write(patchData);
                             currentNewOffset += (uint)patchData.Length;
                         }
