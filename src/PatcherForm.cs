@@ -131,8 +131,8 @@ namespace VAFSPatcher
                     // The header's last four bytes hold where entry data begins, and the index
                     // fills the gap from byte 20 up to there, four bytes per entry. A first offset
                     // of 420 gives (420 - 20) / 4 = 100 entries.
-                    long headerIndexSize = firstOffset - 20;
-                    int fileCount = (int)(headerIndexSize / 4);
+                    long indexSize = firstOffset - 20;
+                    int fileCount = (int)(indexSize / 4);
                     Log($"原始封包包含 {fileCount} 个文件。");
 
                     // Read original offsets
